@@ -20,8 +20,18 @@ public class MySqlMaskingProviderTests
         return services.BuildServiceProvider().GetRequiredService<MaskingProviderBase>();
     }
 
-    private static string Connection(string database, string? user = null) =>
-        new MySqlConnectionStringBuilder(Admin) { Database = database, UserID = user ?? new MySqlConnectionStringBuilder(Admin).UserID, Password = user is null ? new MySqlConnectionStringBuilder(Admin).Password : "pw" }.ConnectionString;
+    /// <summary>The admin's connection string on database, or the test user's when user is given.</summary>
+    private static string Connection(string database, string? user = null)
+    {
+        var builder = new MySqlConnectionStringBuilder(Admin) { Database = database };
+        if (user is not null)
+        {
+            builder.UserID = user;
+            builder.Password = "pw";
+        }
+
+        return builder.ConnectionString;
+    }
 
     private static async Task<List<object[]>> Run(string connectionString, string sql, params (string Name, object Value)[] parameters)
     {
