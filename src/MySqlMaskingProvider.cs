@@ -149,7 +149,7 @@ public sealed class MySqlMaskingProvider(IOptions<MySqlMaskingOptions>? options 
         // Keys are lowercased so rule lookups ignore case; two rules differing only in case make a
         // duplicate key, which ToDictionary throws on.
         var maskMap = ValidRules(plan, script.Warnings)
-            .ToDictionary(r => (Table: r.Item1.Table.ToLowerInvariant(), Column: r.Item1.Column.ToLowerInvariant()), r => r.Item3);
+            .ToDictionary(r => (Table: r.Rule.Table.ToLowerInvariant(), Column: r.Rule.Column.ToLowerInvariant()), r => r.Function);
 
         // The schema must exist before the views and grants below refer to it.
         script.Statements.Add(new ScriptStatement(
@@ -228,7 +228,7 @@ public sealed class MySqlMaskingProvider(IOptions<MySqlMaskingOptions>? options 
         // Masks apply only when previewing as a masked user; a null or unmasked asUser sees real
         // values.
         Dictionary<(string, string), MaskFunction> rules = asUser is not null && plan.MaskedUsers.Contains(asUser, StringComparer.OrdinalIgnoreCase)
-            ? ValidRules(plan, []).ToDictionary(r => (r.Item1.Table.ToLowerInvariant(), r.Item1.Column.ToLowerInvariant()), r => r.Item3)
+            ? ValidRules(plan, []).ToDictionary(r => (r.Rule.Table.ToLowerInvariant(), r.Rule.Column.ToLowerInvariant()), r => r.Function)
             : new Dictionary<(string, string), MaskFunction>();
         await using var cmd = connection.CreateCommand();
         // Row count is clamped to 1..1000: 0 gives 1, 5000 gives 1000.
