@@ -56,7 +56,7 @@ public sealed class MySqlMaskingProvider(IOptions<MySqlMaskingOptions>? options 
         // to flag columns that are already masked.
         var views = (await QueryAsync(connection,
             "SELECT TABLE_NAME, VIEW_DEFINITION FROM information_schema.VIEWS WHERE TABLE_SCHEMA = @s",
-            r => (Table: GetString(r, 0)!, Definition: GetString(r, 1) ?? ""), ct, ("@s", (object)MaskedSchemaName(database))))
+            r => (Table: GetString(r, 0)!, Definition: GetString(r, 1) ?? ""), ct, ("@s", MaskedSchemaName(database))))
             .ToDictionary(v => v.Table, v => v.Definition, StringComparer.OrdinalIgnoreCase);
 
         var rows = await QueryAsync(connection,
@@ -180,7 +180,7 @@ public sealed class MySqlMaskingProvider(IOptions<MySqlMaskingOptions>? options 
 
         // Exempt users are only reported under AllExceptSelected; their privileges are not
         // touched.
-        foreach (var user in plan.Profile.Scope == MaskingScope.AllExceptSelected ? plan.ExemptUsers : (IReadOnlyList<string>)[])
+        foreach (var user in plan.Profile.Scope == MaskingScope.AllExceptSelected ? plan.ExemptUsers : [])
         {
             script.Warnings.Add($"{user} is exempt and keeps its current privileges on `{db}`.");
         }
