@@ -111,8 +111,7 @@ public sealed class MySqlMaskingProvider(IOptions<MySqlMaskingOptions>? options 
     {
         // CURRENT_USER() returns the matched account as user@host, the same shape built from
         // mysql.user below.
-        var currentRows = await QueryAsync(connection, "SELECT CURRENT_USER()", r => GetString(r, 0) ?? "", ct);
-        var current = currentRows.FirstOrDefault() ?? "";
+        var current = (await QueryAsync(connection, "SELECT CURRENT_USER()", r => GetString(r, 0) ?? "", ct)).FirstOrDefault() ?? "";
         try
         {
             return await QueryAsync(connection,
@@ -160,9 +159,8 @@ public sealed class MySqlMaskingProvider(IOptions<MySqlMaskingOptions>? options 
         // masked schema.
         foreach (var table in plan.Schema.Tables.Where(t => _options.IncludeAllTables || maskedTables.Contains(t.Name.ToLowerInvariant())))
         {
-            var select = BuildSelect(table, maskMap);
             script.Statements.Add(new ScriptStatement(
-                $"CREATE OR REPLACE SQL SECURITY DEFINER VIEW {Q(masked)}.{Q(table.Name)} AS\n{select}",
+                $"CREATE OR REPLACE SQL SECURITY DEFINER VIEW {Q(masked)}.{Q(table.Name)} AS\n{BuildSelect(table, maskMap)}",
                 "Masked view for " + table.Name));
         }
 
@@ -266,8 +264,7 @@ public sealed class MySqlMaskingProvider(IOptions<MySqlMaskingOptions>? options 
                 return "  " + col + " AS " + Q(c.Name);
             }
 
-            var expression = Expression(col, c, fn);
-            return $"  IF({col} IS NULL, NULL, {expression}) AS {Q(c.Name)}";
+            return $"  IF({col} IS NULL, NULL, {Expression(col, c, fn)}) AS {Q(c.Name)}";
         });
         return $"SELECT\n{string.Join(",\n", columns)}\nFROM {Q(table.Schema)}.{Q(table.Name)}";
     }
