@@ -33,7 +33,7 @@ public sealed class MySqlMaskingProvider(IOptions<MySqlMaskingOptions>? options 
 
     public override string MaskingTechnology => "Masked view schema + privilege redirection";
 
-    public override string Requirements => "MySQL 8.0+ or MariaDB 10.5+. The connection needs CREATE, CREATE VIEW, DROP and GRANT OPTION. Masked users must query the '<database>" + (options?.Value.MaskedSchemaSuffix ?? "_masked") + "' schema; their SELECT on the real schema is revoked.";
+    public override string Requirements => "MySQL 8.0+ or MariaDB 10.5+. The connection needs CREATE, CREATE VIEW, DROP and GRANT OPTION. Masked users must query the '<database>" + _options.MaskedSchemaSuffix + "' schema; their SELECT on the real schema is revoked.";
 
     public override bool SupportsTransactionalScripts => false;
 
